@@ -595,10 +595,12 @@ public sealed class CleaningBridge
 
         // Exit comes only after the installer has started successfully. Outside the WPF App, for
         // example in a test host, the call still returns started = true without exiting.
+#if WINDOWS
         if (System.Windows.Application.Current is App app)
         {
             app.ExitForUpdate();
         }
+#endif
         return Ok(request, new { started = true });
     }
 
@@ -620,7 +622,9 @@ public sealed class CleaningBridge
         GarlalorLog.Info("update", "Zorunlu güncelleme reddedildi; uygulama kapanıyor.");
         // The shutdown is queued on the dispatcher rather than run inline, so this response can
         // still be returned to the window before the application closes.
+#if WINDOWS
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() => System.Windows.Application.Current.Shutdown()));
+#endif
         return Ok(request, new { quitting = true });
     }
 

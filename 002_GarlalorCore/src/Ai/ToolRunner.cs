@@ -340,10 +340,10 @@ public sealed class ToolRunner
                 Path: path,
                 Category: ParseCategory(rawCategory),
                 Size: bytes,
-                Files: files,
+                FileCount: files,
                 ModifiedAt: null,
-                IsDirectory: false,
-                Reason: reason);
+                ContentsOnly: false,
+                Note: reason);
 
             accepted.Add(candidate);
             _seen[id] = candidate;

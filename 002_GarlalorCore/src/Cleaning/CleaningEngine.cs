@@ -78,6 +78,27 @@ public sealed class CleaningEngine
         return unique.OrderByDescending(c => c.Size).ToList();
     }
 
+    /// <summary>Yalnız verilen sürücünün (ya da köklü yolun) altındaki adaylar.</summary>
+    public IReadOnlyList<CleanupCandidate> Scan(string drive)
+    {
+        // The root ends in a separator, so "/mnt/data/" does not take in a sibling like "/mnt/database".
+        string root = DriveRoot(drive);
+        return Scan().Where(c => c.Path.StartsWith(root, StringComparison.OrdinalIgnoreCase)).ToList();
+    }
+
+    /// <summary>"C:", "c:" ve "C:\" → "C:\"; köklü bir yol tek bir sondaki ayraçla döner.</summary>
+    public static string DriveRoot(string drive)
+    {
+        string trimmed = drive.TrimEnd('\\', '/');
+        if (trimmed.Length == 2 && trimmed[1] == ':')
+        {
+            return char.ToUpperInvariant(trimmed[0]) + ":\\";
+        }
+
+        // "/" trims to "" and comes back as "/".
+        return trimmed + Path.DirectorySeparatorChar;
+    }
+
     /// <summary>Adayları kategoriye göre gruplar — Köklü Temizlik'te kategori başlıkları altında listelenir.</summary>
     public IReadOnlyDictionary<string, List<CleanupCandidate>> Grouped(IReadOnlyList<CleanupCandidate> candidates)
     {
@@ -105,6 +126,12 @@ public sealed class CleaningEngine
         // Scanning again means an item changed since the user's list shows a new id and is
         // skipped, not moved.
         return QuarantineByIds(ids, Scan());
+    }
+
+    /// <summary>Sürücüyü (null ise her yeri) yeniden tarar ve seçilen kimlikleri karantinaya taşır.</summary>
+    public QuarantineSummary QuarantineByIds(IReadOnlyList<string> ids, string? drive)
+    {
+        return QuarantineByIds(ids, drive is null ? Scan() : Scan(drive));
     }
 
     /// <summary>

@@ -554,6 +554,12 @@ public static class Strings
             ["tr"] = "Güncelleme adresi privedor.com üzerinde değil; indirme reddedildi.",
             ["et"] = "Värskenduse aadress ei ole privedor.com-is; allalaadimisest keelduti.",
         },
+        ["update.bad_signature"] = new()
+        {
+            ["en"] = "This update could not be verified, so Garlalor will not install it. Download it from the website instead.",
+            ["tr"] = "Bu güncelleme doğrulanamadı; Garlalor onu kurmayacak. Web sitesinden indirin.",
+            ["et"] = "Seda värskendust ei õnnestunud kontrollida, seega Garlalor seda ei paigalda. Laadige see alla veebisaidilt.",
+        },
         ["scan.filehistory_running"] = new()
         {
             ["en"] = "Comparing File History backups with the drive…",
@@ -607,6 +613,76 @@ public static class Strings
             ["en"] = "The helper process closed without writing a result (exit code {0}). Antivirus software may have stopped it.",
             ["tr"] = "Yardımcı süreç sonuç yazmadan kapandı (çıkış kodu {0}). Antivirüs yazılımı onu durdurmuş olabilir.",
             ["et"] = "Abiprotsess sulgus tulemust kirjutamata (väljumiskood {0}). Viirusetõrje võis selle peatada.",
+        },
+        // Cleanup categories: name and one-line description (keys from CleanupCategoryExtensions.Value).
+        ["cleanup.temp_files.label"] = new() { ["en"] = "Temporary files", ["tr"] = "Geçici dosyalar", ["et"] = "Ajutised failid" },
+        ["cleanup.temp_files.description"] = new()
+        {
+            ["en"] = "Files that programs and Windows left behind in temporary folders.",
+            ["tr"] = "Programların ve Windows'un geçici klasörlerde bıraktığı dosyalar.",
+            ["et"] = "Failid, mille programmid ja Windows ajutistesse kaustadesse jätsid.",
+        },
+        ["cleanup.browser_cache.label"] = new() { ["en"] = "Browser cache", ["tr"] = "Tarayıcı önbelleği", ["et"] = "Brauseri vahemälu" },
+        ["cleanup.browser_cache.description"] = new()
+        {
+            ["en"] = "Web content cached by Chrome, Edge and Firefox; pages load it again when needed.",
+            ["tr"] = "Chrome, Edge ve Firefox'un önbelleğe aldığı web içeriği; sayfalar gerektiğinde yeniden yükler.",
+            ["et"] = "Chrome'i, Edge'i ja Firefoxi vahemällu salvestatud veebisisu; lehed laadivad selle vajadusel uuesti.",
+        },
+        ["cleanup.package_cache.label"] = new() { ["en"] = "Package caches", ["tr"] = "Paket önbellekleri", ["et"] = "Pakettide vahemälud" },
+        ["cleanup.package_cache.description"] = new()
+        {
+            ["en"] = "Package copies kept by npm, pip and NuGet; they are downloaded again when needed.",
+            ["tr"] = "npm, pip ve NuGet'in sakladığı paket kopyaları; gerektiğinde yeniden indirilir.",
+            ["et"] = "npm-i, pipi ja NuGeti hoitud pakettide koopiad; vajadusel laaditakse need uuesti alla.",
+        },
+        ["cleanup.windows_update.label"] = new() { ["en"] = "Windows Update files", ["tr"] = "Windows Update dosyaları", ["et"] = "Windows Update'i failid" },
+        ["cleanup.windows_update.description"] = new()
+        {
+            ["en"] = "Update packages left in Windows Update's download folder.",
+            ["tr"] = "Windows Update'in indirme klasöründe kalan güncelleme paketleri.",
+            ["et"] = "Windows Update'i allalaadimiskausta jäänud värskenduspaketid.",
+        },
+        ["cleanup.crash_dumps.label"] = new() { ["en"] = "Crash dumps", ["tr"] = "Çökme dökümleri", ["et"] = "Krahhitõmmised" },
+        ["cleanup.crash_dumps.description"] = new()
+        {
+            ["en"] = "Memory dumps written when a program or Windows crashed.",
+            ["tr"] = "Bir program ya da Windows çöktüğünde yazılan bellek dökümleri.",
+            ["et"] = "Mälutõmmised, mis kirjutati programmi või Windowsi krahhi ajal.",
+        },
+        ["cleanup.thumbnails.label"] = new() { ["en"] = "Thumbnail cache", ["tr"] = "Küçük resim önbelleği", ["et"] = "Pisipiltide vahemälu" },
+        ["cleanup.thumbnails.description"] = new()
+        {
+            ["en"] = "Thumbnails kept by File Explorer; it creates them again when needed.",
+            ["tr"] = "Dosya Gezgini'nin sakladığı küçük resimler; gerektiğinde yeniden oluşturulur.",
+            ["et"] = "File Exploreri hoitud pisipildid; vajadusel luuakse need uuesti.",
+        },
+        ["cleanup.old_downloads.label"] = new() { ["en"] = "Old downloads", ["tr"] = "Eski indirilenler", ["et"] = "Vanad allalaadimised" },
+        ["cleanup.old_downloads.description"] = new()
+        {
+            ["en"] = "Files in your Downloads folder that have not changed for a long time.",
+            ["tr"] = "İndirilenler klasörünüzde uzun süredir değişmemiş dosyalar.",
+            ["et"] = "Teie allalaadimiste kausta failid, mis pole ammu muutunud.",
+        },
+        ["cleanup.duplicates.label"] = new() { ["en"] = "Duplicate files", ["tr"] = "Yinelenen dosyalar", ["et"] = "Topeltfailid" },
+        ["cleanup.duplicates.description"] = new()
+        {
+            ["en"] = "Identical copies in Downloads; the oldest copy is kept.",
+            ["tr"] = "İndirilenler'deki birebir aynı kopyalar; en eski kopya korunur.",
+            ["et"] = "Identsed koopiad allalaadimiste kaustas; vanim koopia jäetakse alles.",
+        },
+        ["cleanup.duplicates.kept"] = new()
+        {
+            ["en"] = "Same content as {0}, which is kept.",
+            ["tr"] = "{0} ile aynı içerik; o kopya korunuyor.",
+            ["et"] = "Sama sisu kui failil {0}, mis jäetakse alles.",
+        },
+        ["cleanup.empty_folders.label"] = new() { ["en"] = "Empty folders", ["tr"] = "Boş klasörler", ["et"] = "Tühjad kaustad" },
+        ["cleanup.empty_folders.description"] = new()
+        {
+            ["en"] = "Folders in Downloads that hold no files.",
+            ["tr"] = "İndirilenler'de hiç dosya içermeyen klasörler.",
+            ["et"] = "Allalaadimiste kausta kaustad, milles pole ühtegi faili.",
         },
         // Startup failure shown when the interface cannot start.
         ["app.webview_missing"] = new()

@@ -34,7 +34,7 @@ public sealed class RelayClient(GarlalorSession session, HttpClient? http = null
         var token = await session.AccessTokenAsync(cancellationToken);
         // A signed-out session maps to 401 so callers can prompt for sign-in; any other non-valid
         // state is reported as status 0, like a network failure.
-        if (token.State != TokenState.Valid || token.Value == null)
+        if (token.State != TokenState.Ready || token.Value == null)
         {
             throw token.State == TokenState.SignedOut
                 ? new RelayException(401, Strings.Get("relay.signed_out"))

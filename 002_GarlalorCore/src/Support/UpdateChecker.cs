@@ -82,6 +82,8 @@ public sealed class UpdateChecker(HttpClient? http = null)
             // Required is independent of Latest: it is set whenever the running version is below
             // the published minimum.
             var required = payload.Minimum != null && Compare(payload.Minimum, current) > 0;
+            // A version the user skipped is not offered again, unless it is required.
+            available &= required || payload.Latest != UpdatePreferences.SkippedVersion;
             GarlalorLog.Info("update",
                 $"Sürüm denetimi · çalışan {current} · yayındaki {payload.Latest}{(available ? " · YENİSİ VAR" : "")}{(required ? " · ZORUNLU" : "")}");
             // The download URL is passed through unchecked; CanInstall still needs a valid digest
