@@ -1,6 +1,11 @@
+using System.Text.Json;
+using Garlalor.App.Bridge;
+using Garlalor.Core.Ai;
 using Garlalor.Core.Cleaning;
 using Garlalor.Core.Cleaning.Scanners;
 using Garlalor.Core.Localization;
+
+using static Garlalor.Tests.TestSupport;
 
 namespace Garlalor.Tests;
 
@@ -41,9 +46,16 @@ public sealed class CleaningTests : IDisposable
         SetEnv("LOCALAPPDATA", At("profile", "AppData", "Local"));
         SetEnv("TEMP", At("profile", "AppData", "Local", "Temp"));
         SetEnv("SystemRoot", At("Windows"));
+        SetEnv("GARLALOR_QUARANTINE_PATH", At("q"));
         return new CleaningEngine(new KnownLocationScanner(new TargetCatalog()), new DownloadsScanner(),
             new DuplicateScanner(), new EmptyFolderScanner(), new DiskAnalyzer(),
             new Quarantine(At("q"), 30, new Untouchable()));
+    }
+
+    private CleaningBridge PlantedBridge()
+    {
+        PlantedEngine();
+        return new CleaningBridge();
     }
 
     [Fact]
@@ -176,9 +188,9 @@ public sealed class CleaningTests : IDisposable
     }
 
     [Fact]
-    public void Engine_scan_finds_planted_locations_under_the_drive()
+    public async Task Scan_lists_each_planted_category_under_the_drive_only()
     {
-        var engine = PlantedEngine();
+        var bridge = PlantedBridge();
         string local = At("profile", "AppData", "Local");
         Write(Path.Combine(local, "Temp", "t.tmp"));
         Write(At("Windows", "Temp", "w.tmp"));
@@ -187,73 +199,123 @@ public sealed class CleaningTests : IDisposable
         Write(Path.Combine(local, "npm-cache", "n"));
         Directory.CreateDirectory(Path.Combine(local, "pip", "Cache"));
         Write(Path.Combine(local, "Microsoft", "Windows", "Explorer", "thumbcache_96.db"));
+        Write(At("Windows", "SoftwareDistribution", "Download", "kb.cab"));
+        Write(Path.Combine(local, "CrashDumps", "app.dmp"));
         string old = Write(At("profile", "Downloads", "old.zip"), ageDays: 200);
         Write(At("profile", "Downloads", "new.zip"));
         Directory.CreateDirectory(At("profile", "Downloads", "empty", "inner"));
 
-        var found = engine.Scan(_root).ToDictionary(c => c.Path);
+        var scan = await Result(bridge, new { id = 1, action = "scan", drive = _root });
+        var found = scan.GetProperty("categories").EnumerateArray().SelectMany(category => category.GetProperty("items").EnumerateArray()
+            .Select(item => (Path: item.GetProperty("path").GetString()!, Key: category.GetProperty("key").GetString()))).ToDictionary(i => i.Path, i => i.Key);
 
-        Assert.Equal(CleanupCategory.TempFiles, found[Path.Combine(local, "Temp")].Category);
-        Assert.True(found[At("Windows", "Temp")].ContentsOnly);
-        Assert.Equal(CleanupCategory.BrowserCache, found[Path.Combine(local, "Mozilla", "Firefox", "Profiles", "p1", "cache2")].Category);
-        Assert.Equal(CleanupCategory.PackageCache, found[Path.Combine(local, "npm-cache")].Category);
-        Assert.False(found[Path.Combine(local, "Microsoft", "Windows", "Explorer", "thumbcache_96.db")].ContentsOnly);
-        Assert.Equal(CleanupCategory.OldDownloads, found[old].Category);
-        Assert.Equal(CleanupCategory.EmptyFolders, found[At("profile", "Downloads", "empty")].Category);
-        Assert.Equal(8, found.Count); // nothing for the empty pip cache, the new download or "inner"
-        Assert.Empty(engine.Scan(At("elsewhere")));
+        Assert.Equal("temp_files", found[Path.Combine(local, "Temp")]);
+        Assert.Equal("temp_files", found[At("Windows", "Temp")]);
+        Assert.Equal("browser_cache", found[Path.Combine(local, "Mozilla", "Firefox", "Profiles", "p1", "cache2")]);
+        Assert.Equal("package_cache", found[Path.Combine(local, "npm-cache")]);
+        Assert.Equal("thumbnails", found[Path.Combine(local, "Microsoft", "Windows", "Explorer", "thumbcache_96.db")]);
+        Assert.Equal("windows_update", found[At("Windows", "SoftwareDistribution", "Download")]);
+        Assert.Equal("crash_dumps", found[Path.Combine(local, "CrashDumps")]);
+        Assert.Equal("old_downloads", found[old]);
+        Assert.Equal("empty_folders", found[At("profile", "Downloads", "empty")]);
+        Assert.Equal(10, found.Count); // nothing for the empty pip cache, the new download or "inner"
+        Assert.Equal(0, (await Result(bridge, new { id = 2, action = "scan", drive = At("elsewhere") })).GetProperty("count").GetInt32());
     }
 
     [Fact]
-    public void Engine_quarantines_selected_ids_and_skips_unknown_ones()
+    public async Task Quarantine_selected_moves_chosen_ids_from_the_last_scan_or_a_rescan_of_the_drive()
     {
-        var engine = PlantedEngine();
+        var bridge = PlantedBridge();
         string old = Write(At("profile", "Downloads", "old.zip"), "zip!", ageDays: 200);
         string empty = Directory.CreateDirectory(At("profile", "Downloads", "empty")).FullName;
-        var ids = engine.Scan().Where(c => c.Path == old || c.Path == empty).Select(c => c.Id).Append("stale").ToList();
+        var ids = (await Result(bridge, new { id = 1, action = "scan", drive = _root })).GetProperty("categories").EnumerateArray()
+            .SelectMany(c => c.GetProperty("items").EnumerateArray()).ToDictionary(i => i.GetProperty("path").GetString()!, i => i.GetProperty("id").GetString());
+        Assert.Equal("Karantinaya taşınacak öğe seçilmedi.", (await Ask(bridge, new { id = 2, action = "quarantine_selected", ids = Array.Empty<string>() })).GetProperty("message").GetString());
 
-        string? drive = _root;
-        var summary = engine.QuarantineByIds(ids, drive);
-
-        Assert.Equal((2, 1, 4L, 1), (summary.Quarantined, summary.MovedFiles, summary.MovedBytes, summary.Skipped));
+        var moved = await Result(bridge, new { id = 3, action = "quarantine_selected", ids = new[] { ids[old], "stale" } });
+        Assert.Equal((1, 1, 4, 1), (moved.GetProperty("quarantined").GetInt32(), moved.GetProperty("moved").GetInt32(), moved.GetProperty("bytes").GetInt32(), moved.GetProperty("skipped").GetInt32()));
         Assert.False(File.Exists(old));
+
+        // A bridge started afresh has no scan to remember, so it scans the drive it is given again.
+        var rescanned = await Result(PlantedBridge(), new { id = 4, action = "quarantine_selected", ids = new[] { ids[empty] }, drive = _root });
+        Assert.Equal(1, rescanned.GetProperty("quarantined").GetInt32());
         Assert.False(Directory.Exists(empty));
-        Assert.Equal(2, engine.QuarantineStore().Items().Count);
+
+        var items = (await Result(bridge, new { id = 5, action = "get_quarantine_items" })).GetProperty("items").EnumerateArray().ToList();
+        Assert.Equal(new[] { empty, old }, items.Select(i => i.GetProperty("path").GetString()));
+        Assert.All(items, i => Assert.Equal(30, i.GetProperty("daysLeft").GetInt32()));
     }
 
     [Fact]
-    public void Engine_restores_one_item_and_purges_another()
+    public async Task Restore_puts_one_item_back_and_purges_remove_the_rest()
     {
-        var engine = PlantedEngine();
+        var bridge = PlantedBridge();
         string keep = Write(At("profile", "Downloads", "keep.zip"), ageDays: 200);
-        string drop = Write(At("profile", "Downloads", "drop.zip"), ageDays: 200);
-        engine.QuarantineByIds(engine.Scan().Select(c => c.Id).ToList());
-        var store = engine.QuarantineStore();
-        var items = store.Items().ToDictionary(i => i.OriginalPath, i => i.Id);
+        Write(At("profile", "Downloads", "drop.zip"), ageDays: 200);
+        Write(At("profile", "Downloads", "drop2.zip"), ageDays: 200);
+        var scanned = (await Result(bridge, new { id = 1, action = "scan", drive = _root })).GetProperty("categories").EnumerateArray()
+            .SelectMany(c => c.GetProperty("items").EnumerateArray()).Select(i => i.GetProperty("id").GetString()).ToArray();
+        await Result(bridge, new { id = 2, action = "quarantine_selected", ids = scanned });
+        var items = (await Result(bridge, new { id = 3, action = "get_quarantine_items" })).GetProperty("items").EnumerateArray()
+            .ToDictionary(i => Path.GetFileName(i.GetProperty("path").GetString())!, i => i.GetProperty("id").GetString());
 
-        Assert.Equal(keep, store.Restore(items[keep]));
-        store.Purge(items[drop]);
-
+        Assert.Equal(keep, (await Result(bridge, new { id = 4, action = "restore_item", itemId = items["keep.zip"] })).GetProperty("restoredTo").GetString());
         Assert.True(File.Exists(keep));
-        Assert.False(File.Exists(drop));
-        Assert.Empty(store.Items());
+        Assert.Equal("error", (await Ask(bridge, new { id = 5, action = "restore_item", itemId = items["keep.zip"] })).GetProperty("kind").GetString());
+        await Result(bridge, new { id = 6, action = "purge_item", itemId = items["drop.zip"] });
+        var purged = await Result(bridge, new { id = 7, action = "purge_items", ids = new[] { items["drop2.zip"], "nope" } });
+        Assert.Equal((1, 1), (purged.GetProperty("count").GetInt32(), purged.GetProperty("failed").GetInt32()));
+
+        Assert.Empty((await Result(bridge, new { id = 8, action = "get_quarantine_items" })).GetProperty("items").EnumerateArray());
         Assert.Empty(Directory.EnumerateFileSystemEntries(At("q")));
     }
 
     [Fact]
-    public void Analyzer_sizes_children_and_lists_largest_files()
+    public async Task Disk_summary_and_volumes_answer_with_real_sizes()
     {
-        var analyzer = PlantedEngine().Analyzer();
+        var bridge = PlantedBridge();
         Write(At("disk", "big", "a.bin"), new string('a', 50));
         Write(At("disk", "big", "deep", "b.bin"), new string('b', 30));
         Write(At("disk", "mid.bin"), new string('m', 40));
 
-        var children = analyzer.ChildSizes(At("disk"));
-        Assert.Equal(new[] { (At("disk", "big"), true, 80L, 2), (At("disk", "mid.bin"), false, 40L, 1) }, children);
-        Assert.Empty(analyzer.ChildSizes(At("missing")));
+        var summary = await Result(bridge, new { id = 1, action = "get_disk_summary", drive = At("disk") });
+        Assert.Equal(new[] { ("big", 80L, 2, true), ("mid.bin", 40L, 1, false) }, summary.GetProperty("entries").EnumerateArray()
+            .Select(e => (e.GetProperty("name").GetString()!, e.GetProperty("size").GetInt64(), e.GetProperty("files").GetInt32(), e.GetProperty("isDir").GetBoolean())));
+        Assert.True(summary.GetProperty("capacity").GetInt64() >= summary.GetProperty("free").GetInt64());
+        Assert.True(summary.GetProperty("capacity").GetInt64() > 0);
 
-        var largest = analyzer.LargestFiles(At("disk"), 2);
-        Assert.Equal(new[] { (At("disk", "big", "a.bin"), 50L), (At("disk", "mid.bin"), 40L) }, largest);
+        var volumes = (await Result(bridge, new { id = 2, action = "get_volumes" })).GetProperty("volumes").EnumerateArray().ToList();
+        Assert.NotEmpty(volumes);
+        Assert.All(volumes, v => Assert.True(v.GetProperty("total").GetInt64() > 0));
+    }
+
+    [Fact]
+    public void Assistant_tools_read_the_disk_and_propose_only_what_may_be_moved()
+    {
+        var engine = PlantedEngine();
+        var tools = new ToolRunner(engine);
+        Write(At("disk", "big", "a.log"), new string('a', 50));
+        Write(At("disk", "mid.bin"), new string('m', 40));
+        JsonElement Run(string tool, object arguments) =>
+            JsonDocument.Parse(tools.Run(tool, JsonSerializer.SerializeToElement(arguments))).RootElement;
+
+        Assert.Equal(At("disk", "big"), Run("list_directory", new { path = At("disk") }).GetProperty("entries")[0].GetProperty("path").GetString());
+        Assert.Equal(At("disk", "big", "a.log"), Run("largest_files", new { path = At("disk"), limit = 1 }).GetProperty("files")[0].GetProperty("path").GetString());
+        Assert.Equal(new string('a', 50), Run("inspect_file", new { path = At("disk", "big", "a.log") }).GetProperty("preview").GetString());
+        Write(At("profile", "AppData", "Local", "Temp", "t.tmp"));
+        Assert.Equal("temp_files", Run("scan_known_locations", new { }).GetProperty("candidates")[0].GetProperty("category").GetString());
+        Write(At("q", "held.bin"));
+        Write(At("Windows", "System32", "k.dll"));
+
+        var result = Run("propose_cleanup", new
+        {
+            summary = "s",
+            items = new[] { "", At("gone"), At("Windows", "System32"), At("q", "held.bin"), At("disk", "mid.bin") }.Select(path => new { path, reason = "r" }),
+        });
+        Assert.Equal(1, result.GetProperty("accepted").GetInt32());
+        Assert.Equal(new[] { "missing_path", "not_found", "protected_path", "inside_quarantine" },
+            result.GetProperty("rejected").EnumerateArray().Select(r => r.GetProperty("reason").GetString()));
+        Assert.Equal(("r", CleanupCategory.OldDownloads), (tools.Proposal!.Items.Single().Note, tools.Proposal.Items.Single().Category));
     }
 
     [Fact]
