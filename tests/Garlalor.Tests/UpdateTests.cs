@@ -103,6 +103,15 @@ public class UpdateTests
         File.WriteAllBytes(swapped, new byte[1]);
         var ex = await Assert.ThrowsAsync<UpdateException>(() => UpdateInstaller.StartInstallerAsync(swapped, digest));
         Assert.Equal(Strings.Get("update.hash_mismatch"), ex.Message);
+
+        // With no handler for the file on PATH, the shell cannot start it.
+        var unopened = Path.Combine(new UpdateInstaller().DownloadRoot, "unopened.exe");
+        File.WriteAllBytes(unopened, installer);
+        using (new Env(("PATH", TempFolder())))
+        {
+            var failed = await Assert.ThrowsAsync<UpdateException>(() => UpdateInstaller.StartInstallerAsync(unopened, digest));
+            Assert.StartsWith(Strings.Get("update.install_failed", ""), failed.Message);
+        }
     }
 
     [Fact]
