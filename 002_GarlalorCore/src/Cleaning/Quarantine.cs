@@ -86,15 +86,6 @@ public sealed class Quarantine
                 long length = new FileInfo(file).Length;
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 File.Move(file, target);
-                // Across volumes a move is copy-then-delete, and Windows reports success even when
-                // the delete fails; such a file counts as not moved.
-                if (File.Exists(file))
-                {
-                    File.Delete(target);
-                    skipped++;
-                    continue;
-                }
-
                 moved++;
                 bytes += length;
             }
