@@ -13,18 +13,12 @@ public sealed class CleaningTests : IDisposable
 {
     private readonly string _root = Directory.CreateDirectory(
         Path.Combine(Path.GetTempPath(), "garlalor-tests-" + Guid.NewGuid().ToString("N"))).FullName;
-    private readonly Dictionary<string, string?> _savedEnv = new();
+    private readonly Env _env = new();
 
     public void Dispose()
     {
-        foreach (var (name, value) in _savedEnv) Environment.SetEnvironmentVariable(name, value);
+        _env.Dispose();
         Directory.Delete(_root, recursive: true);
-    }
-
-    private void SetEnv(string name, string? value)
-    {
-        _savedEnv.TryAdd(name, Environment.GetEnvironmentVariable(name));
-        Environment.SetEnvironmentVariable(name, value);
     }
 
     private string At(params string[] parts) => Path.Combine(new[] { _root }.Concat(parts).ToArray());
@@ -42,11 +36,11 @@ public sealed class CleaningTests : IDisposable
     /// <summary>Points the profile, local app data, temp and system folders into the sandbox.</summary>
     private CleaningEngine PlantedEngine()
     {
-        SetEnv("USERPROFILE", At("profile"));
-        SetEnv("LOCALAPPDATA", At("profile", "AppData", "Local"));
-        SetEnv("TEMP", At("profile", "AppData", "Local", "Temp"));
-        SetEnv("SystemRoot", At("Windows"));
-        SetEnv("GARLALOR_QUARANTINE_PATH", At("q"));
+        _env.Set("USERPROFILE", At("profile"));
+        _env.Set("LOCALAPPDATA", At("profile", "AppData", "Local"));
+        _env.Set("TEMP", At("profile", "AppData", "Local", "Temp"));
+        _env.Set("SystemRoot", At("Windows"));
+        _env.Set("GARLALOR_QUARANTINE_PATH", At("q"));
         return new CleaningEngine(new KnownLocationScanner(new TargetCatalog()), new DownloadsScanner(),
             new DuplicateScanner(), new EmptyFolderScanner(), new DiskAnalyzer(),
             new Quarantine(At("q"), 30, new Untouchable()));
@@ -103,8 +97,8 @@ public sealed class CleaningTests : IDisposable
         Assert.True(windows.IsAllowed("C:\\Users\\me\\Downloads\\a.zip"));
 
         // Unset environment drops the rule instead of refusing everything.
-        SetEnv("SystemRoot", "/w/Windows");
-        SetEnv("USERPROFILE", null);
+        _env.Set("SystemRoot", "/w/Windows");
+        _env.Set("USERPROFILE", null);
         Assert.False(new Untouchable().IsAllowed("/w/Windows/x"));
         Assert.True(new Untouchable().IsAllowed("/w/Users/me"));
     }
@@ -170,8 +164,8 @@ public sealed class CleaningTests : IDisposable
     [Fact]
     public void Duplicates_keep_the_oldest_copy()
     {
-        SetEnv("USERPROFILE", At("profile"));
-        SetEnv("GARLALOR_DUPLICATES_MIN_SIZE", "4");
+        _env.Set("USERPROFILE", At("profile"));
+        _env.Set("GARLALOR_DUPLICATES_MIN_SIZE", "4");
         string downloads = At("profile", "Downloads");
         string oldest = Write(Path.Combine(downloads, "deep", "setup.exe"), "same", ageDays: 30);
         string newer = Write(Path.Combine(downloads, "setup (1).exe"), "same", ageDays: 10);

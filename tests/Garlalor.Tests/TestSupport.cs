@@ -30,11 +30,14 @@ internal static class TestSupport
 
         public Env(params (string Name, string? Value)[] values)
         {
-            foreach (var (name, value) in values)
-            {
-                _old.TryAdd(name, Environment.GetEnvironmentVariable(name));
-                Environment.SetEnvironmentVariable(name, value);
-            }
+            foreach (var (name, value) in values) Set(name, value);
+        }
+
+        /// <summary>Sets one more variable; its value from before the first set comes back on Dispose.</summary>
+        public void Set(string name, string? value)
+        {
+            _old.TryAdd(name, Environment.GetEnvironmentVariable(name));
+            Environment.SetEnvironmentVariable(name, value);
         }
 
         public void Dispose()
