@@ -146,14 +146,18 @@ public class RelayTests
         var folder = TempFolder();
         var file = Path.Combine(folder, "old.bin");
         File.WriteAllBytes(file, new byte[100]);
+        var cache = Directory.CreateDirectory(Path.Combine(folder, "cache")).FullName;
+        File.WriteAllBytes(Path.Combine(cache, "c.bin"), new byte[10]);
         var engine = Engine();
         var tools = new ToolRunner(engine);
-        tools.Run("propose_cleanup", JsonDocument.Parse(JsonSerializer.Serialize(new { summary = "s", items = new[] { new { path = file, reason = "eski" } } })).RootElement);
-        var id = tools.Proposal!.Items.Single().Id;
+        tools.Run("propose_cleanup", JsonDocument.Parse(JsonSerializer.Serialize(new { summary = "s", items = new[] { file, cache }.Select(path => new { path, reason = "eski" }) })).RootElement);
+        var ids = tools.Proposal!.Items.Select(i => i.Id);
 
-        var outcome = new AiProposalApprover().Approve(new[] { "ai:unknown", id }, tools, engine);
-        Assert.Equal((1, 1, 1), (outcome.Quarantined, outcome.MovedFiles, outcome.Skipped));
+        var outcome = new AiProposalApprover().Approve(ids.Prepend("ai:unknown").ToArray(), tools, engine);
+        Assert.Equal((2, 2, 1), (outcome.Quarantined, outcome.MovedFiles, outcome.Skipped));
         Assert.False(File.Exists(file));
+        // A proposed folder is emptied and kept, like the scan's folders.
+        Assert.Empty(Directory.EnumerateFileSystemEntries(cache));
     }
 
     private static CleaningEngine Engine() => new(
@@ -169,11 +173,5 @@ public class RelayTests
         store.Put(new StoredSession { AccessToken = "t", RefreshToken = "r", ExpiresAt = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() });
         var answer = new StrongBox<Func<HttpRequestMessage, HttpResponseMessage>>(_ => Json("{}"));
         return (new RelayClient(new GarlalorSession(store), new HttpClient(new Handler(answer))), answer);
-    }
-
-    private sealed class Handler(StrongBox<Func<HttpRequestMessage, HttpResponseMessage>> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(answer.Value!(request));
     }
 }

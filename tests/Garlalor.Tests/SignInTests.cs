@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Garlalor.App.Bridge;
@@ -85,6 +86,31 @@ public class SignInTests
         var refused = await Ask(bridge, new { id = 2, action = "get_entitlement" });
         Assert.Equal(Strings.Get("relay.signed_out"), refused.GetProperty("message").GetString());
         await Result(bridge, new { id = 3, action = "logout" });
+    }
+
+    [Fact]
+    public async Task ALogoutWhileARefreshWaitsForItsTurnStaysSignedOut()
+    {
+        var store = new TokenStore(Path.Combine(TempFolder(), "session.dat"));
+        store.Put(new StoredSession { AccessToken = "old", RefreshToken = "r", ExpiresAt = 0 });
+        var (inFirstRefresh, releaseIt, refreshes) = (new TaskCompletionSource(), new TaskCompletionSource(), 0);
+        var session = new GarlalorSession(store, new PrivedorAccounts(new HttpClient(new Handler(new(_ =>
+        {
+            if (Interlocked.Increment(ref refreshes) > 1)
+                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"access_token\":\"new\",\"refresh_token\":\"r2\"}") };
+            inFirstRefresh.SetResult();
+            releaseIt.Task.Wait();
+            throw new HttpRequestException("no network");
+        })))));
+
+        var first = Task.Run(() => session.AccessTokenAsync());
+        await inFirstRefresh.Task;
+        var second = session.AccessTokenAsync();
+        session.Logout();
+        releaseIt.SetResult();
+        await first;
+        Assert.Equal(TokenState.SignedOut, (await second).State);
+        Assert.Null(store.Get());
     }
 
     [Fact]

@@ -86,5 +86,12 @@ internal static class TestSupport
         Assert.Equal("authenticated", poll.GetProperty("state").GetString());
     }
 
+    /// <summary>Answers each HTTP request with what the test's function gives.</summary>
+    internal sealed class Handler(StrongBox<Func<HttpRequestMessage, HttpResponseMessage>> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(answer.Value!(request));
+    }
+
     internal static string TempFolder() => Directory.CreateTempSubdirectory("garlalor-test-").FullName;
 }

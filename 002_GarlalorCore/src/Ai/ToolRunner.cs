@@ -83,7 +83,7 @@ public sealed class ToolRunner
         var grouped = this._engine.Grouped(found).Select(pair => new
         {
             category = pair.Key,
-            label = pair.Key,
+            label = CleanupCategoryExtensions.FromValue(pair.Key).Label(),
             items = pair.Value.Count,
             bytes = pair.Value.Sum(c => c.Size),
         });
@@ -342,7 +342,7 @@ public sealed class ToolRunner
                 Size: bytes,
                 FileCount: files,
                 ModifiedAt: null,
-                ContentsOnly: false,
+                ContentsOnly: Directory.Exists(path),
                 Note: reason);
 
             accepted.Add(candidate);

@@ -60,7 +60,9 @@ public sealed class GarlalorSession
         {
             // 待っている間に別スレッドが取り替えていることがある
             var current = _store.Get();
-            if (current is not null && !current.NeedsRefresh)
+            // ログアウトされていたら古いリフレッシュトークンで取り直さない
+            if (current is null) return new AccessToken(TokenState.SignedOut, null);
+            if (!current.NeedsRefresh)
                 return new AccessToken(TokenState.Ready, current.AccessToken);
 
             // Uses the refresh token read before waiting; if another caller already refreshed, the

@@ -82,8 +82,10 @@ public static class SupportBundle
                 "root\\SecurityCenter2", "SELECT displayName, productState FROM AntiVirusProduct");
             List<string> lines = new List<string>();
 
-            foreach (ManagementBaseObject product in searcher.Get())
+            using ManagementObjectCollection products = searcher.Get();
+            foreach (ManagementBaseObject product in products)
             {
+                using ManagementBaseObject disposed = product;
                 string name = product["displayName"]?.ToString() ?? "?";
                 object? state = product["productState"];
                 // Bits 8–15 of productState hold the scanner state; 0x10 there marks real-time

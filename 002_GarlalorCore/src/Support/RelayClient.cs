@@ -56,7 +56,8 @@ public sealed class RelayClient(GarlalorSession session, HttpClient? http = null
         {
             response = await _http.SendAsync(request, cancellationToken);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        // A cancellation the caller asked for is passed on as it is; a timeout is a network failure.
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !cancellationToken.IsCancellationRequested)
         {
             throw new RelayException(0, Strings.Get("relay.unreachable"));
         }
@@ -80,11 +81,11 @@ public sealed class RelayClient(GarlalorSession session, HttpClient? http = null
         try
         {
             using var doc = JsonDocument.Parse(body);
-            // A "message" property that is not a JSON string makes GetString throw
-            // InvalidOperationException, which this catch does not handle.
+            // A body that is not an object, or a "message" that is not a string, throws
+            // InvalidOperationException and falls back like a non-JSON body.
             return doc.RootElement.TryGetProperty("message", out var message) ? message.GetString() : null;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
             return null;
         }
