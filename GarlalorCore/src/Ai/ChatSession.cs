@@ -11,8 +11,8 @@ public sealed record ChatBubble(string Role, string Text);
 /// <summary>1 回の対話。会話の持ち主はここ（＝この PC）</summary>
 public sealed class ChatSession
 {
-    private RelayClient _relay;
-    private ToolRunner _tools;
+    private readonly RelayClient _relay;
+    private readonly ToolRunner _tools;
     private const int MaxRounds = 4; // ツール呼び出しの暴走止め
     private const int MaxHistory = 30;
     private readonly List<JsonObject> _messages = new();
@@ -88,12 +88,12 @@ public sealed class ChatSession
 
     private static JsonObject AssistantWithToolCalls(string text, List<JsonElement> calls)
     {
-        var calls_ = new JsonArray();
+        var toolCalls = new JsonArray();
         foreach (var call in calls)
         {
             // Arguments are sent back as raw JSON text, and "{}" when missing.
             var arguments = call.TryGetProperty("arguments", out var a) ? a.GetRawText() : "{}";
-            calls_.Add(new JsonObject
+            toolCalls.Add(new JsonObject
             {
                 ["id"] = call.TryGetProperty("id", out var id) ? id.GetString() : "",
                 ["type"] = "function",
@@ -104,7 +104,7 @@ public sealed class ChatSession
                 },
             });
         }
-        return new JsonObject { ["role"] = "assistant", ["content"] = text, ["tool_calls"] = calls_ };
+        return new JsonObject { ["role"] = "assistant", ["content"] = text, ["tool_calls"] = toolCalls };
     }
 
     private static string Describe(string tool) => tool switch

@@ -22,7 +22,7 @@ public sealed record CleanupProposal(IReadOnlyList<CleanupCandidate> Items, stri
 /// </summary>
 public sealed class ToolRunner
 {
-    private CleaningEngine _engine;
+    private readonly CleaningEngine _engine;
     /// <summary>
     /// Caps how many scan results are returned and registered, so resolvable ids are capped too.
     /// </summary>
@@ -37,7 +37,7 @@ public sealed class ToolRunner
 
     public ToolRunner(CleaningEngine engine, Untouchable? untouchable = null)
     {
-        this._engine = engine;
+        _engine = engine;
         // A null argument falls back to a default Untouchable, so _untouchable is never null.
         _untouchable = untouchable ?? new Untouchable(null, null);
     }
@@ -52,11 +52,11 @@ public sealed class ToolRunner
     {
         return name switch
         {
-            "scan_known_locations" => this.ScanKnownLocations(),
-            "list_directory" => this.ListDirectory(arguments),
-            "largest_files" => this.LargestFiles(arguments),
-            "inspect_file" => this.InspectFile(arguments),
-            "propose_cleanup" => this.ProposeCleanup(arguments),
+            "scan_known_locations" => ScanKnownLocations(),
+            "list_directory" => ListDirectory(arguments),
+            "largest_files" => LargestFiles(arguments),
+            "inspect_file" => InspectFile(arguments),
+            "propose_cleanup" => ProposeCleanup(arguments),
             _ => Json(new { error = $"No such tool: {name}" }),
         };
     }
@@ -71,7 +71,7 @@ public sealed class ToolRunner
     public bool TryResolve(string id, out CleanupCandidate? candidate) => _seen.TryGetValue(id, out candidate);
     private string ScanKnownLocations()
     {
-        var all = this._engine.Scan();
+        var all = _engine.Scan();
         // totalFound reports every result, but only the first 60 are listed and registered. Ids
         // beyond that cannot be resolved.
         var found = all.Take(MaxCandidates).ToList();
@@ -80,7 +80,7 @@ public sealed class ToolRunner
 
         // Category counts and byte totals cover only the shown items, not everything the scan
         // found.
-        var grouped = this._engine.Grouped(found).Select(pair => new
+        var grouped = _engine.Grouped(found).Select(pair => new
         {
             category = pair.Key,
             label = CleanupCategoryExtensions.FromValue(pair.Key).Label(),
@@ -113,7 +113,7 @@ public sealed class ToolRunner
         // An absent or non-integer limit gives 40. The value is then clamped, so 0 becomes 1 and
         // 500 becomes 200.
         var limit = Math.Clamp(IntArg(arguments, "limit", 40), 1, 200);
-        var children = this._engine.Analyzer().ChildSizes(path);
+        var children = _engine.Analyzer().ChildSizes(path);
 
         // sizedEntries still counts every child, so the model can tell when the list was cut
         // short.
@@ -144,7 +144,7 @@ public sealed class ToolRunner
 
         // Same clamping as ListDirectory, with a default of 25 and a cap of 100.
         var limit = Math.Clamp(IntArg(arguments, "limit", 25), 1, 100);
-        var files = this._engine.Analyzer().LargestFiles(path, limit);
+        var files = _engine.Analyzer().LargestFiles(path, limit);
 
         return Json(new
         {
@@ -292,7 +292,7 @@ public sealed class ToolRunner
             : new List<JsonElement>();
 
         // Everything Garlalor itself has stored is out of bounds.
-        var quarantine = Normalize(this._engine.QuarantineStore().Root);
+        var quarantine = Normalize(_engine.QuarantineStore().Root);
 
         var accepted = new List<CleanupCandidate>();
         var rejected = new List<object>();
@@ -410,8 +410,7 @@ public sealed class ToolRunner
     {
         try
         {
-            var time = read();
-            return time.ToString("O");
+            return read().ToString("O");
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
