@@ -104,13 +104,12 @@ public sealed class PrivedorAccounts
             }
         }
 
-        var s = new StoredSession
+        return new StoredSession
         {
             AccessToken = root.GetProperty("access_token").GetString() ?? "",
             RefreshToken = root.TryGetProperty("refresh_token", out var r) ? r.GetString() : null,
             ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + (root.TryGetProperty("expires_in", out var ex) ? ex.GetInt64() : 3600L),
         };
-        return s;
     }
 
     // ---- UI に名前を出すための読み出し ----

@@ -126,7 +126,7 @@ public static class GarlalorLog
                 // verbose mode survives a clear.
                 foreach (string file in System.IO.Directory.GetFiles(Directory, "garlalor*.log"))
                 {
-                    System.IO.File.Delete(file);
+                    File.Delete(file);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
