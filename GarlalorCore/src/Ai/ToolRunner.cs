@@ -39,7 +39,7 @@ public sealed class ToolRunner
     {
         _engine = engine;
         // A null argument falls back to a default Untouchable, so _untouchable is never null.
-        _untouchable = untouchable ?? new Untouchable(null, null);
+        _untouchable = untouchable ?? new Untouchable();
     }
 
     /// <summary>The proposal the assistant put forward most recently, if any.</summary>
